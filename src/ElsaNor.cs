@@ -88,8 +88,8 @@ namespace ElsaNor
             _Timer.Elapsed += new ElapsedEventHandler(this.OnTimer);
             _Timer.Enabled = true;
 
-            // Update the service state to Stopped.
-            serviceStatus.dwCurrentState = ServiceState.SERVICE_STOPPED;
+            // Update the service state to Running.
+            serviceStatus.dwCurrentState = ServiceState.SERVICE_RUNNING;
             SetServiceStatus(this.ServiceHandle, ref serviceStatus);
         }
 

@@ -5,6 +5,7 @@ using System.ServiceProcess;
 using System.Timers;
 using Renci.SshNet;
 using System.IO;
+using System.Linq;
 using CredentialManagement;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -150,6 +151,10 @@ namespace ElsaNor
             // the login.
             using (var sftp = new SftpClient(host, port, username.Trim(), password.Trim()))
             {
+                // The server is trusted only if its host key stands in the known_hosts file, as a
+                // "host type key" line.
+                sftp.HostKeyReceived += (sender, e) => e.CanTrust = File.ReadLines(ConfigurationManager.AppSettings["known_hosts"])
+                    .Any(line => line.StartsWith(host + " ") && line.EndsWith(" " + Convert.ToBase64String(e.HostKey)));
                 // The parts are joined as plain text, so sftp_directory has to end with "/". For
                 // example, "/in/" + "site1" + "/" gives "/in/site1/".
                 var remote_directory = sftp_directory.Trim() + location.Trim() + "/";

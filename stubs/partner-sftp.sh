@@ -18,3 +18,6 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null; then
   ssh-keygen -A
   /usr/sbin/sshd -o ListenAddress=127.0.0.1 -o Port=22 -o PasswordAuthentication=yes
 fi
+# The service trusts the server only if its host keys stand in the known_hosts file.
+known_hosts=$(setting known_hosts)
+grep -q '^sftp\.upload-partner\.example ' "$known_hosts" 2>/dev/null || ssh-keyscan sftp.upload-partner.example >>"$known_hosts" 2>/dev/null

@@ -136,6 +136,20 @@ namespace ElsaNor.Tests
         }
 
         [Fact]
+        public void AServerWhoseHostKeyIsNotKnownGetsNothing()
+        {
+            var knownHosts = Path.Combine(Path.GetTempPath(), "elsanor-known-hosts");
+            File.WriteAllText(knownHosts, "");
+            Set("known_hosts", knownHosts);
+
+            var service = StartService();
+            service.OnTimer(null, null);
+
+            Assert.Empty(Arrived());
+            Assert.Contains("An exception has been caught", Log());
+        }
+
+        [Fact]
         public void AMissingSettingIsLoggedAndTheTimerRunsAgain()
         {
             Set("username", null);

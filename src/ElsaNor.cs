@@ -25,7 +25,7 @@ namespace ElsaNor
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool SetServiceStatus(IntPtr handle, ref ServiceStatus serviceStatus);
 
-        private int eventId = 1;
+        private ushort eventId = 1;
 
         private String eventSourceName = "BridevioSource";
         private String logName = "BridevioLog";

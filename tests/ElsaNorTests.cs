@@ -22,6 +22,12 @@ namespace ElsaNor.Tests
                 OnStart(new string[0]);
             }
 
+            public void SetEventId(int value)
+            {
+                var field = typeof(ElsaNor).GetField("eventId", BindingFlags.NonPublic | BindingFlags.Instance);
+                field.SetValue(this, Convert.ChangeType(value, field.FieldType));
+            }
+
             public bool TimerEnabled
             {
                 get { return ((Timer)typeof(ElsaNor).GetField("_Timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this)).Enabled; }
@@ -112,6 +118,18 @@ namespace ElsaNor.Tests
             Assert.Contains(Path.Combine(outbox, "a.xml"), log);
             Assert.Contains(Path.Combine(outbox, "b.xml"), log);
             Assert.True(service.TimerEnabled);
+        }
+
+        [Fact]
+        public void TicksPastTheLastEventIdStillUpload()
+        {
+            var service = StartService();
+            service.SetEventId(65535);
+            service.OnTimer(null, null);
+            File.Delete(Path.Combine(remote, "a.xml"));
+            service.OnTimer(null, null);
+
+            Assert.Equal(new[] { "a.xml" }, Arrived());
         }
 
         [Fact]

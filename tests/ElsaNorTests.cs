@@ -22,10 +22,9 @@ namespace ElsaNor.Tests
                 OnStart(new string[0]);
             }
 
-            public void SetEventId(int value)
+            public void SetEventId(ushort value)
             {
-                var field = typeof(ElsaNor).GetField("eventId", BindingFlags.NonPublic | BindingFlags.Instance);
-                field.SetValue(this, Convert.ChangeType(value, field.FieldType));
+                typeof(ElsaNor).GetField("eventId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, value);
             }
 
             public bool TimerEnabled
